@@ -130,7 +130,7 @@ public class LicenseService : ILicenseService
     {
       return 0;
     }
-    string str = activationKey.Substring(64, 16);
+    string str = activationKey.Substring(64, 12);
     if (string.IsNullOrEmpty(str))
     {
       return 0;
