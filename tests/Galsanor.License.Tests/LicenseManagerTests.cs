@@ -28,7 +28,7 @@ public class LicenseManagerTests
         using TestHost host = new(() => TestHost.Json(new { success = false, activationKey, checkKey = "controllo" }));
         ILicenseManager manager = host.Get<ILicenseManager>();
         string key = await manager.GetOrCreateLicenseKeyAsync("Gestionale");
-        activationKey = key[..60] + "00L3" + "0000400000080000";
+        activationKey = key[..60] + "00L3" + TestHost.CalBlock;
 
         LicenseCheckResult result = await manager.EnsureLicenseAsync(new() { SoftwareName = "Gestionale" });
 

@@ -7,9 +7,6 @@ namespace Galsanor.License.Tests;
 
 public class LicenseServiceTests
 {
-    // After the key's 64 characters: CAL digits at 68 ('4') and 75 ('8').
-    private const string CalBlock = "0000400000080000";
-
     [Fact]
     public void CreateLicenseKey_BindsTheKeyToThisProcessorAndToday()
     {
@@ -126,7 +123,7 @@ public class LicenseServiceTests
     public void GetCALsFromActivationKey_ReadsTwoDigitsAfterTheKey(int length, int cals)
     {
         using TestHost host = new();
-        string activationKey = (new string('0', 64) + CalBlock)[..length];
+        string activationKey = (new string('0', 64) + TestHost.CalBlock)[..length];
 
         Assert.Equal(cals, host.Get<ILicenseService>().GetCALsFromActivationKey(activationKey));
     }

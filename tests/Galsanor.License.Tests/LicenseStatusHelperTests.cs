@@ -7,7 +7,7 @@ public class LicenseStatusHelperTests
     [Fact]
     public void FromActivationKey_ReadsTheCodeAfterTheFirstSixtyCharacters()
     {
-        LicenseStatus status = LicenseStatusHelper.FromActivationKey(new string('0', 60) + "00DE" + "0000400000080000");
+        LicenseStatus status = LicenseStatusHelper.FromActivationKey(new string('0', 60) + "00DE" + TestHost.CalBlock);
 
         Assert.Equal(LicenseStatus.DemoLicense, status);
         Assert.True(status.IsEnabled());

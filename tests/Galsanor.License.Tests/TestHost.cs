@@ -36,6 +36,9 @@ public sealed class TestHost : IDisposable
         _provider = services.BuildServiceProvider();
     }
 
+    /// <summary>What follows an activation key's 64 characters: CAL digits at 68 ('4') and 75 ('8'), 48 CALs.</summary>
+    public const string CalBlock = "0000400000080000";
+
     public string StorePath => Path.Combine(_folder, "licenze.json");
 
     public List<(HttpRequestMessage Request, string Body)> Requests { get; } = new();
