@@ -58,13 +58,13 @@ public static class ServiceCollectionExtensions
         {
             // Copied into a local so the factory captures only the path string, not the options
             // object.
-            string keyStoreFilePath = options.KeyStoreFilePath!;
+            string keyStoreFilePath = options.KeyStoreFilePath;
             services.AddSingleton<ILicenseKeyStore>(_ => new JsonLicenseKeyStore(keyStoreFilePath));
             services.AddScoped<ILicenseManager>(sp =>
-                new Services.LicenseManager(
-                sp.GetRequiredService<ILicenseService>(),
-                sp.GetRequiredService<ILicenseKeyStore>(),
-                sp.GetService<ILegacyLicenseProvider>()));
+                new LicenseManager(
+                    sp.GetRequiredService<ILicenseService>(),
+                    sp.GetRequiredService<ILicenseKeyStore>(),
+                    sp.GetService<ILegacyLicenseProvider>()));
         }
 
         return services;
