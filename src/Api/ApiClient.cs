@@ -28,7 +28,6 @@ internal class LicenseServerClient
         // Non-success status codes do not throw; they are passed to ApiResponse as an Error.
         HttpResponseMessage httpResponse = await _httpClient.PostAsJsonAsync("api/Licenses/CheckLicense", request);
 
-
         return await ApiResponse<CheckLicenseResponse>.Create(httpResponse);
     }
 

@@ -44,9 +44,8 @@ internal class ApiResponse<T> : IApiResponse<T>
 
         // A body that is empty or not valid JSON throws here instead of producing a response. A
         // literal JSON null gives a null Content.
-        T? response = await httpResponse.Content.ReadFromJsonAsync<T>();
         return new ApiResponse<T>(httpResponse,
-                                  response);
+                                  await httpResponse.Content.ReadFromJsonAsync<T>());
     }
 }
 

@@ -39,8 +39,7 @@ public sealed class JsonLicenseKeyStore : ILicenseKeyStore
       List<StoredLicenseKeys> all = await ReadAllAsync(cancellationToken);
 
       // Remove existing entries for the same software, before re-inserting the new snapshot
-      string softwareName = storedKeys.SoftwareName;
-      all.RemoveAll(x => string.Equals(x.SoftwareName, softwareName, StringComparison.Ordinal));
+      all.RemoveAll(x => string.Equals(x.SoftwareName, storedKeys.SoftwareName, StringComparison.Ordinal));
       all.Add(storedKeys);
 
       await WriteAllAsync(all, cancellationToken);
